@@ -1,0 +1,18 @@
+using Elvavex.Core.WebModules;
+using Elvavex.Web.Managers;
+using DalnicniZnamkyApi.Services;
+using DalnicniZnamkyApi.Components.PriceTypeForm;
+using DalnicniZnamkyApi.Components.BuyForm;
+using System.Text.Json.Serialization;
+
+namespace Elvavex.Web.Controllers;
+
+public class ApiController : Microsoft.AspNetCore.Mvc.Controller
+{
+    [Microsoft.AspNetCore.Mvc.Route("/api/reset-cache")]
+    public string ResetCache()
+    {
+        ApiService.ResetCache();
+        return "Cache reseted.";
+    }
+}
