@@ -1,10 +1,6 @@
 using DalnicniZnamkyApi.API;
 using DalnicniZnamkyApi.Models;
 using DalnicniZnamkyApi.Services;
-using Elvavex.Core;
-using Elvavex.Core.Web;
-using Elvavex.Core.WebModules;
-using Elvavex.HtmlCdn.Api;
 using Elvavex.Helpers;
 using Elvavex.Web.Services;
 using Elvavex.Web.Services.State;

@@ -1,8 +1,4 @@
-using Elvavex.Core.WebModules;
-using Elvavex.Web.Managers;
 using DalnicniZnamkyApi.Services;
-using DalnicniZnamkyApi.Components.PriceTypeForm;
-using DalnicniZnamkyApi.Components.BuyForm;
 using System.Text.Json.Serialization;
 
 namespace Elvavex.Web.Controllers;

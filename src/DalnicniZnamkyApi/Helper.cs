@@ -1,4 +1,3 @@
-using Elvavex.Web.Managers;
 using Elvavex.Web.Components;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;

@@ -149,7 +149,7 @@ namespace DalnicniZnamkyApi.Services
 				default:
 					throw new NotImplementedException($"CDN url for {ApiOptions.ApiType} not implemented.");
 			}
-			return $"https://cdn.example/configs/{configType}/data.json";
+			return $"{ApiOptions.CdnUrl}/{configType}/data.json";
 		}
 
 		[Obsolete("Use GetInitialDataCDN")]
