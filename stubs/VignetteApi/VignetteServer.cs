@@ -39,7 +39,7 @@ public static class VignetteServer
             if (shop == null) return ("Neznámá položka ceníku.", null, null);
             var data = shops[shop];
             var price = data.PriceListItems.First(it => it.Id == request.PriceListItemId);
-            var counties = request.Counties ?? [];
+            var counties = request.Counties ??= [];
             if (!validPlate(normalize(request.LicensePlate))) return ("Neplatná SPZ.", shop, price);
             if (!data.Countries.Any(it => it.Id == request.CountryId)) return ("Neznámý stát registrace.", shop, price);
             if (request.ValidFrom.Date < DateTime.Today) return ("Počátek platnosti je v minulosti.", shop, price);
