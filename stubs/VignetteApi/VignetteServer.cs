@@ -29,9 +29,12 @@ public static class VignetteServer
         IResult error(string message) => Results.Text(message, "text/plain; charset=utf-8", statusCode: 400);
         string normalize(string plate) => Regex.Replace(plate ?? "", @"[\s-]", "").ToUpperInvariant();
         bool validPlate(string plate) => Regex.IsMatch(plate, "^[A-Z0-9]{2,10}$");
-        IEnumerable<ChargeRegistration> held(string shop, string countryId, string plate) => orders
-            .Where(it => it.Shop == shop && it.CountryId == countryId && it.Plate == normalize(plate))
-            .Select(it => new ChargeRegistration { Value = it.Kind, ValidSince = it.ValidSince, ValidUntil = it.ValidUntil, IsCurrentlyValid = it.ValidSince <= DateTime.Now && DateTime.Now < it.ValidUntil });
+        IEnumerable<ChargeRegistration> held(string shop, string countryId, string plate)
+        {
+            plate = normalize(plate);
+            return orders.Where(it => it.Shop == shop && it.CountryId == countryId && it.Plate == plate)
+                .Select(it => new ChargeRegistration { Value = it.Kind, ValidSince = it.ValidSince, ValidUntil = it.ValidUntil, IsCurrentlyValid = it.ValidSince <= DateTime.Now && DateTime.Now < it.ValidUntil });
+        }
 
         (string Problem, string Shop, PriceListItem Price) check(Preparepurchaserequest request)
         {
