@@ -166,6 +166,8 @@ public class JobTests
     {
         await On(cut, "#potvrzeni", it => it.ChangeAsync(true));
         await On(cut, "#smlouva", it => it.ChangeAsync(true));
+        // as a submit button it would submit the form too, whose content then renders without a model
+        Assert.Equal("button", cut.Find("button.form-submit").GetAttribute("type"));
         await On(cut, "button.form-submit", it => it.ClickAsync(new()));
     }
 
