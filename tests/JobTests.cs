@@ -32,15 +32,15 @@ public class JobTests
         await cut.FindAll(".spz-input input")[1].InputAsync("2AC3457");
         Assert.Contains("Zadané SPZ se neshodují.", cut.Find(".vozidlo .error").TextContent);
         await cut.FindAll(".spz-input input")[1].InputAsync("2AC3456");
+        var start = DateTime.Today.AddDays(3);
+        await cut.Find(".date-edit input").ChangeAsync(start.ToString("yyyy-MM-dd"));
 
-        // the page is loaded again with the browser tab's session storage
-        var stored = (string)context.JSInterop.Invocations["sessionStorage.setItem"].Last().Arguments[1];
-        context.JSInterop.Setup<string>("sessionStorage.getItem", "BuyModel").SetResult(stored);
-        cut = context.Render<BuyForm>();
+        cut = Reload(context);
         cut.WaitForAssertion(() =>
         {
             Assert.Empty(cut.FindAll(".api-loading, .vozidlo .error"));
             Assert.Contains("470,- Kč", cut.Find(".souhrn .cena").TextContent);
+            Assert.Contains(start.ToString("dd.MM. yyyy"), cut.Find(".souhrn").TextContent);
         });
         await Order(cut);
         Assert.Contains("2AC3456: 30denní", Paid(context));
@@ -82,6 +82,8 @@ public class JobTests
         await cut.WaitForElement(".typ-vozidla-d2").ClickAsync(new());
         Assert.Contains("115,020 HUF", cut.Find(".typ").TextContent);
         Assert.DoesNotContain("vármegyei", cut.Find(".typ").TextContent);
+        cut = Reload(context);
+        cut.WaitForElement(".typ-vozidla-d2.selected");
 
         await cut.Find(".typ-vozidla-d1").ClickAsync(new());
         await cut.Find("#COUNTY").ChangeAsync("hu-county");
@@ -105,6 +107,7 @@ public class JobTests
         Assert.Contains("PLATNÁ", result);
         Assert.Contains($"{DateTime.Today:dd.MM. yyyy} – {DateTime.Today.AddDays(365):dd.MM. yyyy}", result);
         Assert.Contains("Vyprší za:", result);
+        Assert.Equal(api == ImplementedApi.Api_SK, cut.FindAll(".box-subscribe").Any());
 
         await cut.Find(".other-spz").ClickAsync(new());
         await cut.Find(".country-name input").ChangeAsync("9ZZ9999");
@@ -169,6 +172,14 @@ public class JobTests
         // as a submit button it would submit the form too, whose content then renders without a model
         Assert.Equal("button", cut.Find("button.form-submit").GetAttribute("type"));
         await On(cut, "button.form-submit", it => it.ClickAsync(new()));
+    }
+
+    /// <summary>Loads the page again with the browser tab's session storage.</summary>
+    private static IRenderedComponent<BuyForm> Reload(BunitContext context)
+    {
+        var stored = (string)context.JSInterop.Invocations["sessionStorage.setItem"].Last().Arguments[1];
+        context.JSInterop.Setup<string>("sessionStorage.getItem", "BuyModel").SetResult(stored);
+        return context.Render<BuyForm>();
     }
 
     /// <summary>Dispatches an event to the element; when the form rendered anew in between (it still loads), finds it again.</summary>

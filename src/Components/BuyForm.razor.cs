@@ -355,6 +355,8 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
         {
             Model.StartDate = d.Value.DateTime;
             await validateOrder();
+            await validatePreorder();
+            await stateManager.SetSessionAsync(SESSION_KEY, Model);
             await InvokeAsync(StateHasChanged);
         }
     }
@@ -363,6 +365,8 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
     {
         Model.VehicleType = type;
         await validateOrder();
+        await validatePreorder();
+        await stateManager.SetSessionAsync(SESSION_KEY, Model);
         StateHasChanged();
     }
 
@@ -407,8 +411,8 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
         if (enabled && !Model.Counties.Contains(id)) Model.Counties.Add(id);
         if (!enabled && Model.Counties.Contains(id)) Model.Counties.Remove(id);
         await stateManager.SetSessionAsync(SESSION_KEY, Model);
-        await validatePreorder();
         await validateOrder();
+        await validatePreorder();
         await InvokeAsync(StateHasChanged);
     }
 

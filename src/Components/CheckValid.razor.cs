@@ -189,7 +189,7 @@ public class CheckValid : Elvavex.Web.Components.FrontComponentBase
                 builder.AddContent(84, RawLabel("checkvalid-overitjinou", "OVĚŘIT JINOU SPZ", "front", true));
                 builder.CloseElement();
 
-                if (subscribeResponse == null)
+                if (subscribeResponse == null && apiService.ApiOptions.ApiType == ImplementedApi.Api_SK)
                 {
                     builder.OpenElement(85, "div");
                     builder.AddAttribute(86, "class", "box-subscribe");
@@ -225,7 +225,7 @@ public class CheckValid : Elvavex.Web.Components.FrontComponentBase
                     builder.CloseComponent();
                     builder.CloseElement();
                 }
-                else
+                else if (subscribeResponse != null)
                 {
                     builder.OpenElement(109, "div");
                     builder.AddAttribute(110, "class", "box-subscribe-info");

@@ -198,7 +198,7 @@ namespace DalnicniZnamkyApi.Services
 					ShopCountry = "SK",
 					Origin = "web"
 				}));
-			throw new NotImplementedException($"Api type {ApiOptions.ApiType} not implement 'CheckRegistration'.");
+			throw new NotImplementedException($"Api type {ApiOptions.ApiType} not implement 'Subscribe'.");
 		}
 
 		public Task<Platevalidationresponse> ValidatePlate(string spz, string country, string preferred = null, CancellationToken cancellationToken = default)
@@ -505,13 +505,16 @@ namespace DalnicniZnamkyApi.Services
 		{
 			string lang = site.Language.ToUpper();
 			// init labels
-			if (!Messages.Any(it => it.Value.ContainsKey(lang)))
+			lock (Messages)
 			{
-				foreach (var msg in ApiService.Messages)
+				if (!Messages.Any(it => it.Value.ContainsKey(lang)))
 				{
-					string value = msg.Value.First().Value;
-					Label label = new Label(site, msg.Key, value).AsActualOrCreate();
-					msg.Value.Add(lang, label.Value);
+					foreach (var msg in ApiService.Messages)
+					{
+						string value = msg.Value.First().Value;
+						Label label = new Label(site, msg.Key, value).AsActualOrCreate();
+						msg.Value.Add(lang, label.Value);
+					}
 				}
 			}
 		}
