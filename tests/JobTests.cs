@@ -22,26 +22,23 @@ public class JobTests
         await cut.Find(".okno-staty .flag-CZ").ClickAsync(new());
         await cut.Find("#THIRTY_DAYS").ChangeAsync("cz-30d");
         await cut.FindAll(".spz-input input")[0].InputAsync("2AC3456");
-        cut.WaitForAssertion(() =>
-        {
-            Assert.Empty(cut.FindAll(".api-loading"));
-            Assert.Contains("evidován pohon „Zemní plyn“", cut.Find(".vozidlo .warning").TextContent);
-        });
-        Assert.Single(cut.FindAll("input[name=palivo]"));
-        await cut.Find(".kontakty input").InputAsync("jan.novak@example.cz");
-        await cut.FindAll(".spz-input input")[1].InputAsync("2AC3457");
-        Assert.Contains("Zadané SPZ se neshodují.", cut.Find(".vozidlo .error").TextContent);
-        await cut.FindAll(".spz-input input")[1].InputAsync("2AC3456");
+        // typed while the plate is still being checked in the register
+        await On(cut, ".spz-input input[onpaste]", it => it.InputAsync("2AC3457"));
+        cut.WaitForAssertion(() => Assert.Contains("Zadané SPZ se neshodují.", cut.Find(".vozidlo .error").TextContent));
+        await On(cut, ".spz-input input[onpaste]", it => it.InputAsync("2AC3456"));
         var start = DateTime.Today.AddDays(3);
-        await cut.Find(".date-edit input").ChangeAsync(start.ToString("yyyy-MM-dd"));
+        await On(cut, ".date-edit input", it => it.ChangeAsync(start.ToString("yyyy-MM-dd")));
 
         cut = Reload(context);
         cut.WaitForAssertion(() =>
         {
             Assert.Empty(cut.FindAll(".api-loading, .vozidlo .error"));
-            Assert.Contains("470,- Kč", cut.Find(".souhrn .cena").TextContent);
-            Assert.Contains(start.ToString("dd.MM. yyyy"), cut.Find(".souhrn").TextContent);
+            Assert.Contains("evidován pohon „Zemní plyn“", cut.Find(".vozidlo .warning").TextContent);
         });
+        Assert.Single(cut.FindAll("input[name=palivo]"));
+        await On(cut, ".kontakty input", it => it.InputAsync("jan.novak@example.cz"));
+        Assert.Contains("470,- Kč", cut.Find(".souhrn .cena").TextContent);
+        Assert.Contains(start.ToString("dd.MM. yyyy"), cut.Find(".souhrn").TextContent);
         await Order(cut);
         Assert.Contains("2AC3456: 30denní", Paid(context));
     }

@@ -221,7 +221,7 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
     /// </summary>
     private async Task EditContext_OnFieldChanged(object sender, FieldChangedEventArgs e)
     {
-        if (ignoreChange) return;
+        while (ignoreChange) await Task.Delay(50);
         await validatePreorder();
         await stateManager.SetSessionAsync(SESSION_KEY, Model);
         var changedField = e.FieldIdentifier.FieldName;
@@ -333,6 +333,7 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
     private async Task selectPlateSuggestion(Country country)
     {
         Model.Country = country.Id;
+        await validatePreorder();
         await continueOrderAfterPlateCheck();
     }
 
@@ -443,6 +444,7 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
         countryPopped = false;
         await stateManager.SetSessionAsync(SESSION_KEY, Model);
         await validateSPZSection();
+        await validatePreorder();
         await InvokeAsync(StateHasChanged);
     }
 
