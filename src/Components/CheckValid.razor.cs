@@ -18,16 +18,16 @@ public class CheckValid : Elvavex.Web.Components.FrontComponentBase
     [Inject] private ApiService apiService { get; set; } = default!;
     protected Initialdataresponse initData;
     protected CheckModel Model;
-    protected Microsoft.AspNetCore.Components.Forms.EditContext editContext;
-    protected DalnicniZnamkyApi.API.ICheckchargeregistrationresponse response;
+    protected EditContext editContext;
+    protected ICheckchargeregistrationresponse response;
     [Parameter] public string BuyPage { get; set; }
     private bool checking = false;
-    protected DalnicniZnamkyApi.API.Country selectedCountry;
+    protected Country selectedCountry;
     private string validLabel;
     private string invalidLabel;
     private SubscribeModel subscribeModel;
-    private Microsoft.AspNetCore.Components.Forms.EditContext subscribeContext;
-    private DalnicniZnamkyApi.API.SubscribeToNotificationsResponse subscribeResponse;
+    private EditContext subscribeContext;
+    private SubscribeToNotificationsResponse subscribeResponse;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -48,7 +48,7 @@ public class CheckValid : Elvavex.Web.Components.FrontComponentBase
 
             builder.OpenComponent<EditForm>(4);
             builder.AddComponentParameter(5, "EditContext", editContext);
-            builder.AddAttribute(6, "ChildContent", (RenderFragment<Microsoft.AspNetCore.Components.Forms.EditContext>)(context => formBuilder =>
+            builder.AddAttribute(6, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
             {
                 formBuilder.OpenComponent<DataAnnotationsValidator>(7);
                 formBuilder.CloseComponent();
@@ -200,7 +200,7 @@ public class CheckValid : Elvavex.Web.Components.FrontComponentBase
                     builder.AddMarkupContent(90, "\r\n                            ");
                     builder.OpenComponent<EditForm>(91);
                     builder.AddComponentParameter(92, "EditContext", subscribeContext);
-                    builder.AddAttribute(93, "ChildContent", (RenderFragment<Microsoft.AspNetCore.Components.Forms.EditContext>)(context => formBuilder =>
+                    builder.AddAttribute(93, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
                     {
                         formBuilder.OpenComponent<DataAnnotationsValidator>(94);
                         formBuilder.CloseComponent();
@@ -273,13 +273,13 @@ public class CheckValid : Elvavex.Web.Components.FrontComponentBase
     protected override async Task OnInitializedAsync()
     {
         Model = new CheckModel();
-        editContext = new Microsoft.AspNetCore.Components.Forms.EditContext(Model);
+        editContext = new EditContext(Model);
         editContext.EnableDataAnnotationsValidation();
         initData = await apiService.GetInitialDataCDN();
         Model.Country = apiService.GetDefaultCountry(initData.Countries);
         selectedCountry = initData.Countries.FirstOrDefault(it => it.Id == Model.Country);
         subscribeModel = new SubscribeModel();
-        subscribeContext = new Microsoft.AspNetCore.Components.Forms.EditContext(subscribeModel);
+        subscribeContext = new EditContext(subscribeModel);
         await base.OnInitializedAsync();
         validLabel = RawLabelKeyStringWithFormat("checkvalid-valid", "PLATNÁ").ToString();
         invalidLabel = RawLabelKeyStringWithFormat("checkvalid-invalid", "NEPLATNÁ").ToString();
