@@ -99,7 +99,6 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
         editContext = new EditContext(Model);
         editContext.EnableDataAnnotationsValidation();
         editContext.OnFieldChanged += async (s, e) => await EditContext_OnFieldChanged(s, e);
-        this.Model = Model;
         Model.InitialData = initData;
         await validateSPZSection();
         await validateOrder();
