@@ -58,7 +58,7 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
     protected bool countryPopped = false;
     protected PlateCheckModel plateCheck;
     protected Orderinstructionsresponse instructions;
-    protected Validityinstructionsresponse orderinstructions;
+    protected Validityinstructionsresponse validityinstructions;
     private bool ignoreChange;
     private bool ordering = false;
 
@@ -175,7 +175,7 @@ public partial class BuyForm : FrontComponentBase, IHandle<StateLoadedEvent>
                 prices = prices.Where(it => it.CountyCount == Model.Counties.Count);
             }
             Model.PriceInfo = prices.FirstOrDefault();
-            orderinstructions = await apiService.ValidateOrder(Model, editContext);
+            validityinstructions = await apiService.ValidateOrder(Model, editContext);
             apiService.Translate(Model.OrderValidation, site.Language);
         }
         finally
