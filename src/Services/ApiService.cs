@@ -103,7 +103,7 @@ namespace DalnicniZnamkyApi.Services
 					HttpClient httpClient = new HttpClient();
 					HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, url);
 					requestMessage.Headers.Add("Origin", GetOrigin());
-					requestMessage.Headers.Add("User-Agent", $"DalnicniApi/{ApiService.ApiVersion}");
+					requestMessage.Headers.Add("User-Agent", $"DalnicniApi/{ApiVersion}");
 					requestMessage.Headers.Accept.Add(MediaTypeWithQualityHeaderValue.Parse("application/json"));
 					HttpResponseMessage httpResp = httpClient.Send(requestMessage);
 
@@ -117,7 +117,7 @@ namespace DalnicniZnamkyApi.Services
 			}
 			catch (Exception ex)
 			{
-				Elvavex.Helpers.LogHelper.LogException<ApiService>(ex);
+				LogHelper.LogException<ApiService>(ex);
 				// vratit data z cache ak sa to nepodari a mame ich v pomaly lepsi ako nic
 				if (initialDataCache.Value != null)
 				{
@@ -408,7 +408,7 @@ namespace DalnicniZnamkyApi.Services
 		private ICollection<int> getModelCounties(BuyModel model)
 		{
 			if (ApiOptions.ApiType == ImplementedApi.Api_HU && IsCountySeazon(model))
-				return model.Counties.Select(it => it).ToArray();
+				return model.Counties.ToArray();
 			return Array.Empty<int>();
 		}
 
@@ -509,7 +509,7 @@ namespace DalnicniZnamkyApi.Services
 			{
 				if (!Messages.Any(it => it.Value.ContainsKey(lang)))
 				{
-					foreach (var msg in ApiService.Messages)
+					foreach (var msg in Messages)
 					{
 						string value = msg.Value.First().Value;
 						Label label = new Label(site, msg.Key, value).AsActualOrCreate();
